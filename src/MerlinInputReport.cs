@@ -468,7 +468,7 @@ namespace MerlinInputReport
 
             bool useProband = properties.UseProbandIDs;
 
-            for (int index = 0; index < includedSamples; ++index)
+            for (int index = 0; index < this.reportData.NumberOfSamples; ++index)
             {
                 // If this particular sample is not to be included
                 // in the report, then skip it, otherwise...

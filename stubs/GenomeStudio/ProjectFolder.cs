@@ -53,7 +53,7 @@ namespace Illumina.GenomeStudio.Reports
         {
             string[] lines = File.ReadAllLines(path);
             header = lines[0].Split('\t');
-            return lines.Skip(1).Where(line => line.Trim().Length > 0).Select(line => line.Split('\t')).ToList();
+            return lines.Skip(1).Select(line => line.Split('\t')).ToList();
         }
 
         public string Filename { get; }

@@ -295,6 +295,12 @@ namespace MerlinInputReport
                 {
                     string[] tokens = strArray[index].Trim().Split('\t');
 
+                    // Skip blank lines and short rows
+                    if (tokens.Length < 6)
+                    {
+                        continue;
+                    }
+
                     string sampleId = tokens[0];
 
                     //strings containing a space are inconvenient
@@ -369,6 +375,11 @@ namespace MerlinInputReport
                 {
                     string row = strArray[index];
                     int firstSpace = row.IndexOf("\t");
+                    // Skip blank lines and rows without values
+                    if (firstSpace < 0)
+                    {
+                        continue;
+                    }
                     string traitValues = row.Substring(firstSpace + 1);
                     string dataName = row.Substring(0, firstSpace);
 
@@ -410,6 +421,11 @@ namespace MerlinInputReport
                     {
                         string row = strArray[index].Trim();
                         string[] tokens = row.Split('\t');
+                        // Skip blank lines and short rows
+                        if (tokens.Length < 5)
+                        {
+                            continue;
+                        }
 
                         ProbeInfo thisProbeInfo = new ProbeInfo();
                         thisProbeInfo.chr = tokens[0];
@@ -903,10 +919,10 @@ namespace MerlinInputReport
                 batchLine.Append("--tabulate ");
                 batchLine.Append("--quiet ");
                 batchLine.Append("--filter 0.000001 ");
-                batchLine.Append("-p " + GetReportFilePath("ped") + " ");
-                batchLine.Append("-d " + GetReportFilePath("dat") + " ");
-                batchLine.Append("-m " + GetReportFilePath("map") + " ");
-                batchLine.Append("> " + GetReportFilePath("out") + Environment.NewLine);
+                batchLine.Append("-p \"" + GetReportFilePath("ped") + "\" ");
+                batchLine.Append("-d \"" + GetReportFilePath("dat") + "\" ");
+                batchLine.Append("-m \"" + GetReportFilePath("map") + "\" ");
+                batchLine.Append("> \"" + GetReportFilePath("out") + "\"" + Environment.NewLine);
 
                 tw.WriteLine(batchLine.ToString());
             }
@@ -970,7 +986,7 @@ namespace MerlinInputReport
                 thisProbeInfo = probeInfo[0];
                 nextProbeInfo = probeInfo[pidx];
                 // Skip bums with concordant cMs
-                while (nextProbeInfo.cM <= (thisProbeInfo.cM + 0.5)) {
+                while (pidx < lastIndex && nextProbeInfo.cM <= (thisProbeInfo.cM + 0.5)) {
                     pidx++;
                     nextProbeInfo = probeInfo[pidx];
                 }
@@ -981,7 +997,7 @@ namespace MerlinInputReport
                 nextProbeInfo = probeInfo[lastIndex];
                 int pidx = lastIndex - 1;
                 // Skip bums with concordant cMs
-                while (thisProbeInfo.cM + 0.5 >= nextProbeInfo.cM) {
+                while (pidx > 0 && thisProbeInfo.cM + 0.5 >= nextProbeInfo.cM) {
                     pidx--;
                     thisProbeInfo = probeInfo[pidx];
                 }

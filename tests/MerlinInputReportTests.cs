@@ -14,12 +14,12 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Each test creates the plug-in as the example host does, from the Modules folder beside this program,
-// and runs it on a project folder of its own, named Proj, so that the files written are Proj.ped and so on.
+// and runs it on a project folder of its own, named Proj under a path with a space, so that the files written are Proj.ped and so on.
 public class MerlinInputReportTests
 {
     private const string PedigreeHeader = "Sample ID\tProband ID\tPedigree\tFather\tMother\tAffected";
     private const string Family = "S1 P1 F1 0 0 1;S2 P2 F1 0 0 1;S3 P3 F1 S1 S2 2";
-    private readonly string projectDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Proj");
+    private readonly string projectDir = Path.Combine(Path.GetTempPath(), "Merlin " + Guid.NewGuid().ToString("N"), "Proj");
     private ReportPlugin plugin = NewPlugin();
 
     private static ReportPlugin NewPlugin() => ExampleHost.Program.FindPlugins(Application.StartupPath).Single();
@@ -101,14 +101,14 @@ public class MerlinInputReportTests
     [Fact]
     public void GenerateReportWritesMerlinInputFilesCodingGenotypesAndSex()
     {
-        List<string> messages = Generate(Project("S1 Male;S2 Female;S3 Unknown", "rs1 1 2500000 AA AB BA;rs2 2 1000000 BB II ID;rs3 X 3000000 DI DD NC", Family));
+        List<string> messages = Generate(Project("S1 Male;S2 Female;S3 Unknown", "rs1 1 2500000 AA AB BA;rs2 2 1000000 BB II ID;rs3 X 3000000 DI DD NC", Family + ";S4 P4;"));
 
         Assert.Empty(messages);
         Assert.Equal(new[] { "F1 S1 0 0 1 1 1 1 2 2 2 1 ", "F1 S2 0 0 2 1 1 2 1 1 2 2 ", "F1 S3 S1 S2 0 2 2 1 1 2 0 0 " }, Output("ped"));
         Assert.Equal(new[] { "1\trs1\t2.5", "2\trs2\t1", "X\trs3\t3" }, Output("map"));
         Assert.Equal(new[] { "A\tCondition", "M\trs1", "M\trs2", "M\trs3" }, Output("dat"));
         string p = Path.Combine(this.projectDir, "Proj.");
-        Assert.Equal("merlin.exe --fastAssoc --tabulate --quiet --filter 0.000001 -p " + p + "ped -d " + p + "dat -m " + p + "map > " + p + "out", Output("bat")[0]);
+        Assert.Equal("merlin.exe --fastAssoc --tabulate --quiet --filter 0.000001 -p \"" + p + "ped\" -d \"" + p + "dat\" -m \"" + p + "map\" > \"" + p + "out\"", Output("bat")[0]);
         Assert.Equal("File: " + p + "ped", File.ReadAllLines(Path.Combine(this.projectDir, "report.txt")).Last());
     }
 
@@ -116,7 +116,7 @@ public class MerlinInputReportTests
     public void TraitValuesEndPedLinesAndNameTraits()
     {
         ProjectFolder project = Project("S1 Male;S2 Female", "rs1 1 1000 AA AB", "S1 P1 F1 0 0 1;S2 P2 F1 0 0 2");
-        Set("TraitDataFile", Write("traits.txt", "Sample ID\tHeight\tWeight", "S1 180 82;S2 165 60"));
+        Set("TraitDataFile", Write("traits.txt", "Sample ID\tHeight\tWeight", "S1 180 82;;S2 165 60"));
         Generate(project);
 
         Assert.Equal(new[] { "F1 S1 0 0 1 1 1 1 180 82", "F1 S2 0 0 2 2 1 2 165 60" }, Output("ped"));
@@ -179,12 +179,12 @@ public class MerlinInputReportTests
     [Fact]
     public void GeneticMapInterpolatesAndExtrapolatesBetweenDistinctRows()
     {
-        // Rows out of order; m3 lies within 0.5 cM of m2, and m4 within 0.5 cM of m5.
-        string map = Write("map.txt", "1\tm1\t0\t2000000\t2.6", "1 m5 0 4200000 4.8;1 m2 0 1000000 0.5;1 m3 0 1200000 0.8;1 m4 0 4000000 4.4;M mt 0 100 3.25");
+        // Rows out of order; m3 lies within 0.5 cM of m2, and m4 within 0.5 cM of m5; all of chromosome 2 within 0.5 cM; a blank line at the end.
+        string map = Write("map.txt", "1\tm1\t0\t2000000\t2.6", "1 m5 0 4200000 4.8;1 m2 0 1000000 0.5;1 m3 0 1200000 0.8;1 m4 0 4000000 4.4;M mt 0 100 3.25;2 n1 0 1000000 1;2 n2 0 2000000 1.2;");
         Set("GeneticDistanceFileName", map);
-        Generate(Project("S1 Male", "a 1 3000000 AA;b 1 900000 AA;c 1 100000 AA;d 1 5200000 AA;e MT 99999 AA;f 9 5000 AA", "S1 P1 F1 0 0 1"));
+        Generate(Project("S1 Male", "a 1 3000000 AA;b 1 900000 AA;c 1 100000 AA;d 1 5200000 AA;e MT 99999 AA;f 9 5000 AA;g 2 500000 AA;h 2 3000000 AA", "S1 P1 F1 0 0 1"));
 
-        Assert.Equal(new[] { 3.5f, 0.29f, 0f, 5.8f, 3.25f, 0f }, MapPositions(), new FloatComparer());
+        Assert.Equal(new[] { 3.5f, 0.29f, 0f, 5.8f, 3.25f, 0f, 0.9f, 1.4f }, MapPositions(), new FloatComparer());
 
         this.plugin = NewPlugin();
         Set("GeneticDistanceFileName", "missing.txt");

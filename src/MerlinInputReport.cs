@@ -494,8 +494,7 @@ namespace MerlinInputReport
 
                     // Regardless of whether or not we write the header, we will still
                     // need to loop all the way through to fill the ReportEntry member.
-                    IReportInformation reportData = this.reportData;
-                    reportData.UpdateProgressMessage("Analyzing sample: " + (index + 1) + " of " + includedSamples);
+                    this.reportData.UpdateProgressMessage("Analyzing sample: " + (index + 1) + " of " + includedSamples);
 
                     this.reportData.UpdateProgressPercent((index * 100) / includedSamples);
                     ReportEntry reportEntry = new ReportEntry();
@@ -816,8 +815,7 @@ namespace MerlinInputReport
                 {
                     if (rowIndex % 200 == 0)
                     {
-                        IReportInformation reportData = this.reportData;
-                        reportData.UpdateProgressMessage("Computing probe map position: " + (rowIndex + 1) + " of " + numRows);
+                        this.reportData.UpdateProgressMessage("Computing probe map position: " + (rowIndex + 1) + " of " + numRows);
 
                         this.reportData.UpdateProgressPercent((rowIndex * 100) / numRows);
                     }
@@ -838,10 +836,7 @@ namespace MerlinInputReport
                         string rawPositionString = table.IndependentColumnValue(tableName, rowIndex, posIdx).ToString();
                         float rawPosition = float.Parse(rawPositionString);
 
-                        float geneticDistance;
-                        geneticDistance = 0;
-
-                        geneticDistance = CalculateGeneticDistance(chr, rawPosition);
+                        float geneticDistance = CalculateGeneticDistance(chr, rawPosition);
 
                         mapLine.Append(geneticDistance);
                         textWriter.WriteLine(mapLine.ToString());
@@ -885,7 +880,7 @@ namespace MerlinInputReport
                         StringBuilder dataLine = new StringBuilder();
                         dataLine.Append("T");
                         dataLine.Append("\t");
-                        dataLine.Append((string)traitProbeNames[index]);
+                        dataLine.Append(traitProbeNames[index]);
                         tw.WriteLine(dataLine.ToString());
                     }
                 }
@@ -902,7 +897,7 @@ namespace MerlinInputReport
                     StringBuilder line = new StringBuilder();
                     line.Append("TRAIT");
                     line.Append("\t");
-                    line.Append((string)traitProbeNames[index]);
+                    line.Append(traitProbeNames[index]);
                     tw.WriteLine(line.ToString());
                 }
             }

@@ -290,10 +290,10 @@ namespace MerlinInputReport
         {
             if (File.Exists(this.pedigreeFile))
             {
-                string[] strArray = File.ReadAllLines(pedigreeFile);
-                for (int index = 1; index < strArray.Length; ++index)//Ignore header in pedigree file
+                string[] lines = File.ReadAllLines(pedigreeFile);
+                for (int index = 1; index < lines.Length; ++index)//Ignore header in pedigree file
                 {
-                    string[] tokens = strArray[index].Trim().Split('\t');
+                    string[] tokens = lines[index].Trim().Split('\t');
 
                     // Skip blank lines and short rows
                     if (tokens.Length < 6)
@@ -362,26 +362,26 @@ namespace MerlinInputReport
         {
             if (!string.IsNullOrEmpty(this.traitDataFile) && File.Exists(this.traitDataFile))
             {
-                string[] strArray = File.ReadAllLines(this.traitDataFile);
+                string[] lines = File.ReadAllLines(this.traitDataFile);
 
                 // First parse the header to determine the trait names.
-                string header = strArray[0].Trim();
+                string header = lines[0].Trim();
                 string[] headerTokens = header.Split('\t');
                 this.traitProbeNames = new string[headerTokens.Length - 1];
                 Array.Copy(headerTokens, 1, this.traitProbeNames, 0, headerTokens.Length - 1);
 
                 // Now fill the map with values.
-                for (int index = 1; index < strArray.Length; ++index)
+                for (int index = 1; index < lines.Length; ++index)
                 {
-                    string row = strArray[index];
-                    int firstSpace = row.IndexOf("\t");
+                    string row = lines[index];
+                    int firstTab = row.IndexOf("\t");
                     // Skip blank lines and rows without values
-                    if (firstSpace < 0)
+                    if (firstTab < 0)
                     {
                         continue;
                     }
-                    string traitValues = row.Substring(firstSpace + 1);
-                    string dataName = row.Substring(0, firstSpace);
+                    string traitValues = row.Substring(firstTab + 1);
+                    string dataName = row.Substring(0, firstTab);
 
                     if (!properties.UseTabDelimited)
                     {
@@ -415,11 +415,11 @@ namespace MerlinInputReport
             {
                 if (File.Exists(this.geneticDistanceFile))
                 {
-                    string[] strArray = File.ReadAllLines(this.geneticDistanceFile);
+                    string[] lines = File.ReadAllLines(this.geneticDistanceFile);
 
-                    for (int index = 0; index < strArray.Length; ++index)
+                    for (int index = 0; index < lines.Length; ++index)
                     {
-                        string row = strArray[index].Trim();
+                        string row = lines[index].Trim();
                         string[] tokens = row.Split('\t');
                         // Skip blank lines and short rows
                         if (tokens.Length < 5)
@@ -475,11 +475,11 @@ namespace MerlinInputReport
             int superColumnIndex = table.SuperColumnIndex(tableName, superColumnName);
             int includedSamples = CalcIncludedSamples();
             int numRows = this.reportData.GetTableInformation().NumberOfRows(tableName);
-            int indexColumnIndex = table.SubColIndex(tableName, "GType");
+            int genotypeColumnIndex = table.SubColIndex(tableName, "GType");
             int nameIdx = table.IndependentColumnIndex(tableName, "Name");
 
             this.snpNames = new List<string>();
-            bool writeHeader = false;
+            bool headerWritten = false;
             bool append = false;
 
             bool useProband = properties.UseProbandIDs;
@@ -574,7 +574,7 @@ namespace MerlinInputReport
                         // Only if we want to write the header
                         if (reportData.SNPIncluded(snpIndex))
                         {
-                            if (!writeHeader)
+                            if (!headerWritten)
                             {
                                 if (!removeHeaderFromPedFile)
                                 {
@@ -583,7 +583,7 @@ namespace MerlinInputReport
                             }
 
                             GenotypeCall genotypeCall = new GenotypeCall();
-                            string genotype = table.SubColumnValue(tableName, snpIndex, index + superColumnIndex, indexColumnIndex).ToString();
+                            string genotype = table.SubColumnValue(tableName, snpIndex, index + superColumnIndex, genotypeColumnIndex).ToString();
 
                             switch (genotype)
                             {
@@ -652,7 +652,7 @@ namespace MerlinInputReport
                     reportEntry.genotypeCalls = genotypeCalls;
 
                     // Write the Name line if we need to.
-                    if (!writeHeader)
+                    if (!headerWritten)
                     {
                         if (!removeHeaderFromPedFile)
                         {
@@ -662,7 +662,7 @@ namespace MerlinInputReport
                                 tw.WriteLine(nameLine);
                             }
 
-                            writeHeader = true;
+                            headerWritten = true;
                             append = true;
                         }
                     }
